@@ -15,23 +15,29 @@ namespace Alloantibody_Exchange_ETL_Helpers
     public class APIHelper
     {
         IDownstreamApi? api;
+        // TokenAcquirerFactory.Build() may run only once per process, so every APIHelper shares
+        // the first one's services.
+        static IServiceProvider? serviceProvider;
 
         internal APIHelper()
         {
-            // Reads the "AzureAd" section from the default configuration, which includes
-            // appsettings.json; the ClientSecret there can be rewritten by Helpers.API.
-            TokenAcquirerFactory tokenAcquirerFactory = TokenAcquirerFactory.GetDefaultInstance("AzureAd");
+            if (serviceProvider == null)
+            {
+                // Reads the "AzureAd" section from the default configuration, which includes
+                // appsettings.json; the ClientSecret there can be rewritten by Helpers.API.
+                TokenAcquirerFactory tokenAcquirerFactory = TokenAcquirerFactory.GetDefaultInstance("AzureAd");
 
-            tokenAcquirerFactory.Services.AddLogging(loggingBuilder => loggingBuilder.SetMinimumLevel(LogLevel.Warning).AddConsole());
+                tokenAcquirerFactory.Services.AddLogging(loggingBuilder => loggingBuilder.SetMinimumLevel(LogLevel.Warning).AddConsole());
 
-            // Each named API maps to its own configuration section, and the names are the keys
-            // used in the calls below.
-            tokenAcquirerFactory.Services.AddDownstreamApi("MyApiQueryNames", tokenAcquirerFactory.Configuration.GetSection("ApiQueryNames"));
-            tokenAcquirerFactory.Services.AddDownstreamApi("MyApiQuery", tokenAcquirerFactory.Configuration.GetSection("ApiQuery"));
-            tokenAcquirerFactory.Services.AddDownstreamApi("MyApiUpload", tokenAcquirerFactory.Configuration.GetSection("ApiUpload"));
-            tokenAcquirerFactory.Services.AddDownstreamApi("MyApiFindMySiteId", tokenAcquirerFactory.Configuration.GetSection("ApiFindMySiteId"));
+                // Each named API maps to its own configuration section, and the names are the keys
+                // used in the calls below.
+                tokenAcquirerFactory.Services.AddDownstreamApi("MyApiQueryNames", tokenAcquirerFactory.Configuration.GetSection("ApiQueryNames"));
+                tokenAcquirerFactory.Services.AddDownstreamApi("MyApiQuery", tokenAcquirerFactory.Configuration.GetSection("ApiQuery"));
+                tokenAcquirerFactory.Services.AddDownstreamApi("MyApiUpload", tokenAcquirerFactory.Configuration.GetSection("ApiUpload"));
+                tokenAcquirerFactory.Services.AddDownstreamApi("MyApiFindMySiteId", tokenAcquirerFactory.Configuration.GetSection("ApiFindMySiteId"));
 
-            IServiceProvider serviceProvider = tokenAcquirerFactory.Build();
+                serviceProvider = tokenAcquirerFactory.Build();
+            }
 
             api = serviceProvider.GetRequiredService<IDownstreamApi>();
         }
@@ -43,7 +49,7 @@ namespace Alloantibody_Exchange_ETL_Helpers
             // is not checked.
             if(!Int32.TryParse(siteId, out dummy))
             {
-                throw new Exception("Error: 'siteId' is not an integer: {[siteId]}.");
+                throw new Exception($"Error: 'siteId' is not an integer: {siteId}.");
             }
 
             var queryName = api.GetForAppAsync<List<string>>("MyApiQueryNames", options =>
@@ -61,7 +67,7 @@ namespace Alloantibody_Exchange_ETL_Helpers
             int dummy;
             if (!Int32.TryParse(siteId, out dummy))
             {
-                throw new Exception("Error: 'siteId' is not an integer: {siteId}.");
+                throw new Exception($"Error: 'siteId' is not an integer: {siteId}.");
             }
 
             var query = api.GetForAppAsync<UploadApiQuery>("MyApiQuery", options =>

@@ -129,6 +129,7 @@ namespace Alloantibody_Exchange_ETL_Helpers
                     }
 
                     File.WriteAllText(vals.ClientSecretFile, String.Join("\r\n", lines));
+                    continue;
                 }
                 else
                 {
@@ -146,8 +147,6 @@ namespace Alloantibody_Exchange_ETL_Helpers
                     vals.dbMessage = DataTable_ToString(datatable, vals.log);
                 }
                 
-                // For a secret update dbMessage is not set here, so the previous result is
-                // uploaded, or nothing if it is empty.
                 vals.apiHelper.Upload(new()
                 {
                     SiteId = Int32.Parse(vals.siteId),
@@ -205,7 +204,7 @@ namespace Alloantibody_Exchange_ETL_Helpers
                     sb.Append(dt.Columns[i].ColumnName);
                 }
             }
-            sb.AppendLine();
+            sb.Append("\r\n");
 
             foreach (DataRow dr in dt.Rows)
             {
@@ -224,7 +223,7 @@ namespace Alloantibody_Exchange_ETL_Helpers
                 // Removes the trailing separator; this assumes sep is one character and that the
                 // row has at least one column.
                 sb.Length--;
-                sb.AppendLine();
+                sb.Append("\r\n");
             }
 
             return sb.ToString();

@@ -15,8 +15,7 @@ namespace Alloantibody_Exchange_ETL_Helpers
 
         internal void Write(string message)
         {
-            // "hh" is a 12-hour clock with no AM/PM marker, so 01:00 and 13:00 look the same.
-            var ls = DateTime.Now.ToString("yyyy-MM-dd hh:mm") + ":" + message + "\r\n";
+            var ls = DateTime.Now.ToString("yyyy-MM-dd HH:mm") + ":" + message + "\r\n";
             File.AppendAllText(LogPath, ls);
             Console.WriteLine(message);
         }

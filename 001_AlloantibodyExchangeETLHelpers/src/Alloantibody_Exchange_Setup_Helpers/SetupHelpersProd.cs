@@ -173,7 +173,7 @@ namespace Alloantibody_Exchange_Setup_Helpers
 
                     string exePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeName);
 
-                    td.Actions.Add(new Microsoft.Win32.TaskScheduler.ExecAction(exePath, null, null));
+                    td.Actions.Add(new Microsoft.Win32.TaskScheduler.ExecAction(exePath, null, AppDomain.CurrentDomain.BaseDirectory));
 
                     // S4U runs the task whether or not the user is logged on, without storing a
                     // password, but gives it no network credentials.
