@@ -23,7 +23,8 @@ namespace Alloantibody_Exchange.Tests
             {
                 dir = dir.Parent!;
             }
-            return Path.Combine(dir.FullName, "stubs", ".data", "uploads", siteId, queryName + ".txt");
+            var folder = Directory.CreateDirectory(Path.Combine(dir.FullName, "stubs", ".data", "uploads", siteId));
+            return Path.Combine(folder.FullName, queryName + ".txt");
         }
 
         /// <summary>Stores the values in DI.xml as the wizard's pages do.</summary>
