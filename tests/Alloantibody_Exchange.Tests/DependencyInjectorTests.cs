@@ -28,9 +28,10 @@ namespace Alloantibody_Exchange.Tests
         public void AMissingParameterInDIXmlStopsTheRun()
         {
             StandIns.WriteDI("42", StandIns.SqlServer);
-            System.Xml.Linq.XDocument doc = System.Xml.Linq.XDocument.Load("ETL/InputFiles/DI.xml");
+            string pathToDI = new DependencyInjector(false).PathToDI;
+            System.Xml.Linq.XDocument doc = System.Xml.Linq.XDocument.Load(pathToDI);
             doc.Root!.Element("siteId")!.Remove();
-            doc.Save("ETL/InputFiles/DI.xml");
+            doc.Save(pathToDI);
 
             var e = Assert.Throws<Exception>(() => new DependencyInjector(true));
             Assert.Contains("'siteId'", e.Message);
