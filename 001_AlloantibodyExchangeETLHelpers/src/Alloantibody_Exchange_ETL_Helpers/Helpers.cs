@@ -155,8 +155,8 @@ namespace Alloantibody_Exchange_ETL_Helpers
                 });
             }
 
-            // Deletes cached .sql files the server no longer lists; it scans the exe folder while
-            // the files were written to the working directory.
+            // Deletes cached .sql files the server no longer lists from the working directory,
+            // where they were written.
             CleanupSQLFilesInApplicationDirectory(queryNames);
         }
 
@@ -169,7 +169,7 @@ namespace Alloantibody_Exchange_ETL_Helpers
 
         private static void CleanupSQLFilesInApplicationDirectory(List<string> queryNames)
         {
-            foreach (var filePath in Directory.GetFiles(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "*.sql"))
+            foreach (var filePath in Directory.GetFiles(Directory.GetCurrentDirectory(), "*.sql"))
             {
                 var fileName = Path.GetFileName(filePath);
                 // Removes the 4 characters of ".sql", so "Q1.sql" becomes "Q1".

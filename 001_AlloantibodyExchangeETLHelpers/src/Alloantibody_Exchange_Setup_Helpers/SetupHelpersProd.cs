@@ -123,8 +123,7 @@ namespace Alloantibody_Exchange_Setup_Helpers
                     Upload = di.testMessageContent
                 });
 
-                // Upload returns false only when the content is empty; that is logged as a
-                // failure, yet the method still returns true.
+                // Upload returns false only when the content is empty; that is a failure.
                 if (alloab_data)
                 {
                     di.log.Write("API write: passed");
@@ -133,7 +132,7 @@ namespace Alloantibody_Exchange_Setup_Helpers
                 {
                     di.log.Write("API write: failed");
                 }
-                return true;
+                return alloab_data;
             }
             catch (Exception)
             {
