@@ -56,8 +56,8 @@ namespace Alloantibody_Exchange_Setup_Helpers
         /// </summary>
         public static bool IsUserAnAdmin()
         {
-            var identitiy = System.Security.Principal.WindowsIdentity.GetCurrent();
-            var principal = new System.Security.Principal.WindowsPrincipal(identitiy);
+            var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+            var principal = new System.Security.Principal.WindowsPrincipal(identity);
             return principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
         }
 
