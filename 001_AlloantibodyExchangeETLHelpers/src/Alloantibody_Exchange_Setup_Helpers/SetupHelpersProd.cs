@@ -116,7 +116,7 @@ namespace Alloantibody_Exchange_Setup_Helpers
             {
                 // SiteId comes from Int32.Parse, so a non-numeric siteId throws and the method
                 // returns false.
-                var alloab_data = di.apiHelper.Upload(new()
+                var uploaded = di.apiHelper.Upload(new()
                 {
                     SiteId = Int32.Parse(di.siteId),
                     QueryName = "Test",
@@ -124,7 +124,7 @@ namespace Alloantibody_Exchange_Setup_Helpers
                 });
 
                 // Upload returns false only when the content is empty; that is a failure.
-                if (alloab_data)
+                if (uploaded)
                 {
                     di.log.Write("API write: passed");
                 }
@@ -132,7 +132,7 @@ namespace Alloantibody_Exchange_Setup_Helpers
                 {
                     di.log.Write("API write: failed");
                 }
-                return alloab_data;
+                return uploaded;
             }
             catch (Exception)
             {
