@@ -44,38 +44,32 @@ namespace Alloantibody_Exchange_ETL_Helpers
 
         internal List<string> QueryNames(string siteId)
         {
-            int dummy;
             // siteId must parse as an integer before it is appended to the query string; queryName
             // is not checked.
-            if(!Int32.TryParse(siteId, out dummy))
+            if(!Int32.TryParse(siteId, out _))
             {
                 throw new Exception($"Error: 'siteId' is not an integer: {siteId}.");
             }
 
-            var queryName = api.GetForAppAsync<List<string>>("MyApiQueryNames", options =>
+            return api.GetForAppAsync<List<string>>("MyApiQueryNames", options =>
             {
                 // Appends to RelativePath, so the configured path must not already contain a query
                 // string.
                 options!.RelativePath += $"?siteId={siteId}";
             }).Result;
-
-            return queryName;
         }
 
         internal UploadApiQuery Query(string siteId, string queryName)
         {
-            int dummy;
-            if (!Int32.TryParse(siteId, out dummy))
+            if (!Int32.TryParse(siteId, out _))
             {
                 throw new Exception($"Error: 'siteId' is not an integer: {siteId}.");
             }
 
-            var query = api.GetForAppAsync<UploadApiQuery>("MyApiQuery", options =>
+            return api.GetForAppAsync<UploadApiQuery>("MyApiQuery", options =>
             {
                 options!.RelativePath += $"?siteId={siteId}&queryName={queryName}";
             }).Result;
-
-            return query;
         }
 
         internal bool Upload(UploadApiUpload uploadApiUpload)
