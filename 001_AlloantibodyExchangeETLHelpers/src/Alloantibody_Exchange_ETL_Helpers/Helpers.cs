@@ -80,9 +80,9 @@ namespace Alloantibody_Exchange_ETL_Helpers
         /// </summary>
         public static void API()
         {
-            var vals = new DependencyInjector(true);
+            var di = new DependencyInjector(true);
 
-            var queryNames = vals.apiHelper.QueryNames(vals.siteId);
+            var queryNames = di.apiHelper.QueryNames(di.siteId);
 
             foreach (var queryName in queryNames)
             {
@@ -92,16 +92,16 @@ namespace Alloantibody_Exchange_ETL_Helpers
                 // cannot write outside the working folder.
                 if (!IsPlainFileName(queryName))
                 {
-                    vals.log.Write("Query name is not a valid file name: " + queryName);
+                    di.log.Write("Query name is not a valid file name: " + queryName);
                     continue;
                 }
 
                 if (!File.Exists(queryName + ".sql"))
                 {
-                    var q = vals.apiHelper.Query(vals.siteId, queryName);
+                    var q = di.apiHelper.Query(di.siteId, queryName);
                     if (!IsPlainFileName(q.QueryName))
                     {
-                        vals.log.Write("Query name is not a valid file name: " + q.QueryName);
+                        di.log.Write("Query name is not a valid file name: " + q.QueryName);
                         continue;
                     }
                     // The file is saved under the returned name; if that differs from queryName,
@@ -112,9 +112,9 @@ namespace Alloantibody_Exchange_ETL_Helpers
                 
                 // These names carry a new client secret as the "query" text; it is written into
                 // appsettings.json instead of being run.
-                if(queryName.StartsWith(vals.ClientSecretUpdatePrefix))
+                if(queryName.StartsWith(di.ClientSecretUpdatePrefix))
                 {
-                    string[] lines = File.ReadAllLines(vals.ClientSecretFile);
+                    string[] lines = File.ReadAllLines(di.ClientSecretFile);
 
                     // Loop through the lines
                     for (int i = 0; i < lines.Length; i++)
@@ -127,30 +127,30 @@ namespace Alloantibody_Exchange_ETL_Helpers
                         }
                     }
 
-                    File.WriteAllText(vals.ClientSecretFile, String.Join("\r\n", lines));
+                    File.WriteAllText(di.ClientSecretFile, String.Join("\r\n", lines));
                     continue;
                 }
                 else
                 {
                     DataTable datatable = null;
 
-                    if (vals.DatabaseType == DatabaseType.Oracle)
+                    if (di.DatabaseType == DatabaseType.Oracle)
                     {
-                        datatable = Oracle_GetTable(vals.ConnectionString, query, vals.log);
+                        datatable = Oracle_GetTable(di.ConnectionString, query, di.log);
                     }
-                    else if (vals.DatabaseType == DatabaseType.Microsoft)
+                    else if (di.DatabaseType == DatabaseType.Microsoft)
                     {
-                        datatable = Microsoft_GetTable(vals.ConnectionString, query, vals.log);
+                        datatable = Microsoft_GetTable(di.ConnectionString, query, di.log);
                     }
 
-                    vals.dbMessage = DataTable_ToString(datatable, vals.log);
+                    di.dbMessage = DataTable_ToString(datatable, di.log);
                 }
                 
-                vals.apiHelper.Upload(new()
+                di.apiHelper.Upload(new()
                 {
-                    SiteId = Int32.Parse(vals.siteId),
+                    SiteId = Int32.Parse(di.siteId),
                     QueryName = queryName,
-                    Upload = vals.dbMessage
+                    Upload = di.dbMessage
                 });
             }
 
