@@ -25,8 +25,6 @@ namespace Alloantibody_Exchange_ETL_Helpers
                 {
                     SqlCommand cmd = new SqlCommand(query, conn);
 
-                    // Passing the exception on unchanged keeps its stack trace; the log argument
-                    // is not used.
                     cmd.CommandTimeout = 1800;
 
                     cmd.CommandType = CommandType.Text;
@@ -39,6 +37,8 @@ namespace Alloantibody_Exchange_ETL_Helpers
             }
             catch (Exception)
             {
+                // Passing the exception on unchanged keeps its stack trace; the log argument
+                // is not used.
                 throw;
             }
 
@@ -172,7 +172,7 @@ namespace Alloantibody_Exchange_ETL_Helpers
             {
                 var fileName = Path.GetFileName(filePath);
                 // Removes the 4 characters of ".sql", so "Q1.sql" becomes "Q1".
-                fileName = fileName.Remove(fileName.Length - 4, 4); //Removes the file extension.
+                fileName = fileName.Remove(fileName.Length - 4, 4);
 
                 if (!queryNames.Contains(fileName))
                 {
@@ -186,7 +186,7 @@ namespace Alloantibody_Exchange_ETL_Helpers
         /// </summary>
         /// <param name="dt">The DataTable.</param>
         /// <param name="log">Reference to log object for writing errors.</param>
-        /// <param name="sep">Separater for which the value is used.</param>
+        /// <param name="sep">Separator for which the value is used.</param>
         /// <param name="nullString">Text written for empty values.</param>
         public static string DataTable_ToString(DataTable dt, Log log, string sep = "\t", string nullString = "")
         {
